@@ -6,6 +6,7 @@ using EPiServer.Commerce.Order;
 using Talrolor.CommerceApi.Features.Cart.Models;
 using Talrolor.CommerceApi.Features.Checkout.Models;
 using Mediachase.Commerce;
+using Currency = Mediachase.Commerce.Currency;
 
 namespace Talrolor.CommerceApi.Features.Cart.Services
 {
