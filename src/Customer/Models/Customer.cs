@@ -8,7 +8,6 @@ using System.ComponentModel.DataAnnotations;
 namespace Talrolor.CommerceApi.Features.Customer.Models;
 public record Customer
 {
-    [Required]
     public Guid? Id { get; init; }
     public Guid? ParentOrganisationId { get; init; }
     [Required]
@@ -17,7 +16,7 @@ public record Customer
     public required string FullName { get; init; }
     [Required]
     public required string FirstName { get; init; }
-    public string MiddleName { get; init; }
+    public string? MiddleName { get; init; }
     [Required]
     public required string LastName { get; init; }
     public Guid? PreferredShippingAddressId { get; init; }
