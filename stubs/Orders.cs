@@ -140,10 +140,8 @@ namespace EPiServer.Commerce.Order
         IShipment CreateShipment(IOrderGroup orderGroup);
     }
 
-    public interface IOrderGroupCalculator
-    {
-        Money GetTotal(IOrderGroup orderGroup);
-    }
+    /// <summary>Handed to ProcessPayments; the stand-in's totals are the order group's extension methods.</summary>
+    public interface IOrderGroupCalculator;
 
     public class PaymentProcessingResult(bool isSuccessful, string message)
     {
@@ -288,10 +286,7 @@ namespace EPiServer.Commerce.Order
         }
     }
 
-    public class OrderGroupCalculator : IOrderGroupCalculator
-    {
-        public Money GetTotal(IOrderGroup orderGroup) => orderGroup.GetTotal();
-    }
+    public class OrderGroupCalculator : IOrderGroupCalculator;
 
     public static class OrderGroupExtensions
     {
@@ -389,9 +384,8 @@ namespace EPiServer.Commerce.Order
         public static Money GetShippingCost(this IShipment shipment, IMarket market, Currency currency) =>
             new(BasePriceShippingPlugin.BasePrice(shipment.ShippingMethodId) ?? 0, currency);
 
-        /// <summary>The discount on the shipment; the data has no shipping promotions, so none is ever taken off.</summary>
-        public static Money GetShipmentDiscountPrice(this IShipment shipment, Currency currency) =>
-            new(((InMemoryShipment)shipment).ShippingDiscountAmount, currency);
+        /// <summary>The stand-in's promotions take nothing off shipping.</summary>
+        public static Money GetShipmentDiscountPrice(this IShipment shipment, Currency currency) => new(0, currency);
     }
 
     public static class LineItemExtensions
@@ -474,7 +468,6 @@ namespace EPiServer.Commerce.Order.Internal.DataAccess
         public string ShippingMethodName { get; set; } = string.Empty;
         public IOrderAddress ShippingAddress { get; set; }
         public ICollection<ILineItem> LineItems { get; } = new List<ILineItem>();
-        internal decimal ShippingDiscountAmount { get; set; }
     }
 
     public class InMemoryLineItem : ILineItem
