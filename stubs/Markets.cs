@@ -14,7 +14,7 @@ namespace Mediachase.Commerce
         public override string ToString() => Value;
     }
 
-    public sealed class Currency : IEquatable<Currency>
+    public sealed class Currency
     {
         public Currency(string currencyCode)
         {
@@ -29,9 +29,6 @@ namespace Mediachase.Commerce
         public static implicit operator Currency(string currencyCode) => new(currencyCode);
         public static implicit operator string(Currency currency) => currency?.CurrencyCode;
 
-        public bool Equals(Currency other) => other is not null && string.Equals(CurrencyCode, other.CurrencyCode, StringComparison.OrdinalIgnoreCase);
-        public override bool Equals(object obj) => Equals(obj as Currency);
-        public override int GetHashCode() => CurrencyCode.ToUpperInvariant().GetHashCode();
         public override string ToString() => CurrencyCode;
     }
 
