@@ -14,7 +14,7 @@ namespace Mediachase.Commerce.Orders
 
     public class OrderNote : IOrderNote
     {
-        public int? LineItemId { get; set; }
+        public int? OrderNoteId { get; set; }
         public string Title { get; set; }
         public string Detail { get; set; }
         public DateTime Created { get; set; }

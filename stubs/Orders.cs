@@ -105,7 +105,7 @@ namespace EPiServer.Commerce.Order
 
     public interface IOrderNote
     {
-        int? LineItemId { get; }
+        int? OrderNoteId { get; }
         string Title { get; }
         string Detail { get; }
         DateTime Created { get; }
@@ -580,6 +580,10 @@ namespace EPiServer.Commerce.Order.Internal.DataAccess
                     {
                         payment.PaymentId = data.NextId();
                     }
+                }
+                foreach (var note in order.Notes.OfType<OrderNote>().Where(n => n.OrderNoteId is null))
+                {
+                    note.OrderNoteId = data.NextId();
                 }
                 order.Modified = DateTime.UtcNow;
                 data.Orders[order.OrderLink.OrderGroupId] = order;

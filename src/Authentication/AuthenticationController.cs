@@ -45,7 +45,7 @@ public class AuthenticationController : ControllerBase
     [ProducesResponseType(400, Type = typeof(ProblemDetails))]
     [ProducesResponseType(401, Type = typeof(ProblemDetails))]
     [Swashbuckle.AspNetCore.Annotations.SwaggerResponse(200, "The access token, expiration time", typeof(AccessTokenResponse))]
-    [Swashbuckle.AspNetCore.Annotations.SwaggerResponse(400, "If the authorization key is missing.", null!)]
+    [Swashbuckle.AspNetCore.Annotations.SwaggerResponse(400, "If the authorization key is missing, or the anonymous id is not a GUID.", null!)]
     [Swashbuckle.AspNetCore.Annotations.SwaggerResponse(401, "If the authorization key is invalid.", null!)]
     public ActionResult<AccessTokenResponse> AnonymousAuthenticate([FromHeader(Name = "X-Auth-Key")] string authorizationKey, [FromBody] AnonymousAuthenticationRequest anonymousAuthenticationRequest)
     {
@@ -56,6 +56,10 @@ public class AuthenticationController : ControllerBase
         if (!authorizationKey.Equals(_options.AuthorizationKey))
         {
             return Problem(statusCode: StatusCodes.Status401Unauthorized);
+        }
+        if (!string.IsNullOrEmpty(anonymousAuthenticationRequest.AnonymousId) && !Guid.TryParse(anonymousAuthenticationRequest.AnonymousId, out _))
+        {
+            return Problem("Anonymous id is not a GUID", statusCode: StatusCodes.Status400BadRequest);
         }
 
         var jwtService = new JwtService(_options.JwtKey);

@@ -127,9 +127,8 @@ public class CartController : ControllerBase
         {
             carts.Add(_cartModelBinderService.BindCart(cart));
         }
-        // The 404 is decided on the full, unfiltered list, so it is returned only when the
-        // customer has no carts at all.
-        if (cartId.HasValue && carts.Count == 0)
+        // With an id, the 404 is returned when none of the customer's carts has that id.
+        if (cartId.HasValue && !carts.Any(c => c.Id == cartId.Value))
         {
             return NotFound();
         }
@@ -345,10 +344,13 @@ public class CartController : ControllerBase
         {
             return BadRequest("AnonymousId is required");
         }
+        if (!Guid.TryParse(anonymousAuthenticationRequest.AnonymousId, out var anonymousId))
+        {
+            return BadRequest("AnonymousId is not a GUID");
+        }
         // Moves the carts stored under the anonymous visitor id to the signed-in customer's id.
-        // Unlike the other actions, no cart is loaded and no market is set here. Guid.Parse throws
-        // FormatException when AnonymousId is not in GUID format.
-        _cartMigrator.MigrateCarts(Guid.Parse(anonymousAuthenticationRequest.AnonymousId), customerContext.CustomerId);
+        // Unlike the other actions, no cart is loaded and no market is set here.
+        _cartMigrator.MigrateCarts(anonymousId, customerContext.CustomerId);
         return NoContent();
     }
 

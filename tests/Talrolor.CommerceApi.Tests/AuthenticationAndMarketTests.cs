@@ -10,9 +10,9 @@ namespace Talrolor.CommerceApi.Tests;
 
 public class AuthenticationAndMarketTests(WebApplicationFactory<Program> factory) : IClassFixture<WebApplicationFactory<Program>>
 {
-    private async Task<HttpResponseMessage> RequestToken(string? key)
+    private async Task<HttpResponseMessage> RequestToken(string? key, string? anonymousId = null)
     {
-        var request = new HttpRequestMessage(HttpMethod.Post, "/commerceapi/authentication") { Content = JsonContent.Create(new { anonymousId = Guid.NewGuid().ToString() }) };
+        var request = new HttpRequestMessage(HttpMethod.Post, "/commerceapi/authentication") { Content = JsonContent.Create(new { anonymousId = anonymousId ?? Guid.NewGuid().ToString() }) };
         if (key is not null) request.Headers.Add("X-Auth-Key", key);
         return await factory.CreateClient().SendAsync(request);
     }
@@ -28,10 +28,11 @@ public class AuthenticationAndMarketTests(WebApplicationFactory<Program> factory
     }
 
     [Fact]
-    public async Task AnonymousToken_MissingKeyIs400_WrongKeyIs401()
+    public async Task AnonymousToken_MissingKeyIs400_WrongKeyIs401_AnonymousIdNotAGuidIs400()
     {
         Assert.Equal(HttpStatusCode.BadRequest, (await RequestToken(null)).StatusCode);
         Assert.Equal(HttpStatusCode.Unauthorized, (await RequestToken("wrong-key")).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await RequestToken(ApiSession.AuthorizationKey, "visitor-42")).StatusCode);
     }
 
     [Fact]

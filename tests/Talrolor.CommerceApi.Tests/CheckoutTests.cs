@@ -191,9 +191,12 @@ public class CheckoutTests(WebApplicationFactory<Program> factory) : IClassFixtu
         var (session, cartId) = await CartWithShirt();
 
         var (_, body) = await session.Send(HttpMethod.Post, $"/commerceapi/checkout/{cartId}/note", new { title = "Gift", message = "Please wrap it" });
+        var (_, second) = await session.Send(HttpMethod.Post, $"/commerceapi/checkout/{cartId}/note", new { title = "Door", message = "Leave at the door" });
 
         var note = Assert.Single(body!["cart"]!.Array("notes"));
         Assert.Equal(("Gift", "Please wrap it"), (note.Text("title"), note.Text("message")));
+        var ids = second!["cart"]!.Array("notes").Select(n => n!["id"]?.GetValue<int>()).ToList();
+        Assert.Equal(2, ids.OfType<int>().Distinct().Count());
     }
 
     [Fact]

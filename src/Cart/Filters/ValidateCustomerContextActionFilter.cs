@@ -17,7 +17,7 @@ public class ValidateCustomerContextActionFilter : ActionFilterAttribute
     {
         var claimsPrincipal = context.HttpContext.User;
 
-        if (context.ActionArguments["customerContext"] is not CustomerContext customerContext)
+        if (!context.ActionArguments.TryGetValue("customerContext", out var argument) || argument is not CustomerContext customerContext)
         {
             return;
         }

@@ -193,7 +193,7 @@ public partial class DefaultOrderGroupModelBinderService : IOrderGroupModelBinde
         // The note's Detail text is returned as Message.
         return new Note
         {
-            Id = note.LineItemId,
+            Id = note.OrderNoteId,
             Title = note.Title,
             Message = note.Detail,
             CreatedAt = note.Created

@@ -24,7 +24,7 @@ namespace Talrolor.CommerceApi.Features.Checkout.Services
 
             var shipment = orderForm.Shipments
                 .FirstOrDefault(x => x.ShipmentId == shipmentId)
-                ?? orderForm.Shipments.FirstOrDefault();
+                ?? (shipmentId == null ? orderForm.Shipments.FirstOrDefault() : null);
 
             if (shipment == null)
             {
@@ -79,7 +79,7 @@ namespace Talrolor.CommerceApi.Features.Checkout.Services
 
             var shipment = orderForm.Shipments
                 .FirstOrDefault(x => x.ShipmentId == shipmentId)
-                ?? orderForm.Shipments.FirstOrDefault();
+                ?? (shipmentId == null ? orderForm.Shipments.FirstOrDefault() : null);
 
             if (shipment == null)
             {
