@@ -26,6 +26,7 @@ public class CommerceData
     public List<ShippingMethodData> ShippingMethods { get; set; } = [];
     public List<PaymentMethodData> PaymentMethods { get; set; } = [];
     public List<ContactData> Contacts { get; set; } = [];
+    public List<OrganizationData> Organizations { get; set; } = [];
 
     /// <summary>The order store: carts and purchase orders by their order group id.</summary>
     [JsonIgnore]
@@ -118,6 +119,7 @@ public class PriceData
     public int Type { get; set; }
     public string PriceCode { get; set; } = string.Empty;
     public decimal UnitPrice { get; set; }
+    public decimal MinQuantity { get; set; }
     public DateTime? ValidFrom { get; set; }
     public DateTime? ValidUntil { get; set; }
 }
@@ -182,6 +184,8 @@ public class PaymentMethodData
     public int Ordering { get; set; }
     public List<string> Markets { get; set; } = [];
 }
+
+public class OrganizationData { public Guid Id { get; set; } public string CustomerGroup { get; set; } }
 
 public class ContactData
 {

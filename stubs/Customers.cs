@@ -1,6 +1,6 @@
-// Stand-in for the commerce platform: contacts, their addresses, the business object list and
-// the anonymous id feature. Contacts live in CommerceData.SavedContacts, seeded from
-// commerce-data.json.
+// Stand-in for the commerce platform: contacts, their organizations and addresses, the business
+// object list and the anonymous id feature. Contacts live in CommerceData.SavedContacts, seeded
+// from commerce-data.json, which also holds the organizations.
 using Mediachase.BusinessFoundation.Data;
 using Mediachase.BusinessFoundation.Data.Business;
 using Mediachase.BusinessFoundation.Data.Meta;
@@ -49,8 +49,13 @@ namespace Mediachase.BusinessFoundation.Data.Business
         /// <summary>Lists the objects of a meta class whose fields pass every filter.</summary>
         public static EntityObject[] List(string metaClassName, FilterElement[] filters)
         {
-            if (metaClassName != "Contact") throw new ObjectNotFoundException($"Meta class '{metaClassName}' is not found.");
-            return Commerce.Customers.Managers.ContactManager.ListContacts(filters).ToArray<EntityObject>();
+            return metaClassName switch
+            {
+                "Contact" => Commerce.Customers.Managers.ContactManager.ListContacts(filters).ToArray<EntityObject>(),
+                "Organization" => CommerceData.Current.Organizations.Select(Organization.FromData)
+                    .Where(o => filters.All(f => Commerce.Customers.Managers.ContactManager.Matches(o[f.Source], f))).ToArray<EntityObject>(),
+                _ => throw new ObjectNotFoundException($"Meta class '{metaClassName}' is not found.")
+            };
         }
     }
 }
@@ -62,6 +67,8 @@ namespace Mediachase.Commerce.Customers
 
     public class Organization : EntityObject
     {
+        internal static Organization FromData(OrganizationData data) => new() { PrimaryKeyId = data.Id, CustomerGroup = data.CustomerGroup };
+
         public string CustomerGroup { get; set; }
     }
 
@@ -171,7 +178,7 @@ namespace Mediachase.Commerce.Customers.Managers
             }
         }
 
-        private static bool Matches(object fieldValue, FilterElement filter)
+        internal static bool Matches(object fieldValue, FilterElement filter)
         {
             var equal = string.Equals(fieldValue?.ToString(), filter.Value?.ToString(), StringComparison.OrdinalIgnoreCase);
             return filter.Type == FilterElementType.Equal ? equal : !equal;

@@ -178,7 +178,7 @@ namespace EPiServer.Commerce.Marketing
             {
                 var entry = CommerceData.Current.Catalog.FirstOrDefault(e => e.Id == link.ID);
                 if (entry is null) continue;
-                var price = priceService.GetPrices(market.MarketId, now, [new CatalogKey(entry.Code)], new PriceFilter { Currencies = [currency] })
+                var price = priceService.GetPrices(market.MarketId, now, [new CatalogKey(entry.Code)], new PriceFilter { Currencies = [currency], CustomerPricing = [CustomerPricing.AllCustomers] })
                     .Select(p => (decimal?)p.UnitPrice.Amount).Min();
                 var discountPrices = promotions.Where(p => price is not null && p.Data.Entries.Contains(entry.Code))
                     .Select(p => new DiscountPrice { Price = new Money(price.Value - p.DiscountOn(price.Value, 1), currency), Promotion = p })

@@ -19,7 +19,7 @@ namespace Mediachase.Commerce.Pricing
     public class PriceFilter
     {
         public IEnumerable<Currency> Currencies { get; set; } = [];
-        /// <summary>The customer pricings to return; none given means the prices for all customers.</summary>
+        /// <summary>The customer pricings to return; none given restricts nothing.</summary>
         public IEnumerable<CustomerPricing> CustomerPricing { get; set; } = [];
     }
 
@@ -29,6 +29,7 @@ namespace Mediachase.Commerce.Pricing
         MarketId MarketId { get; }
         CustomerPricing CustomerPricing { get; }
         Money UnitPrice { get; }
+        decimal MinQuantity { get; }
         DateTime? ValidFrom { get; }
         DateTime? ValidUntil { get; }
     }
@@ -39,6 +40,7 @@ namespace Mediachase.Commerce.Pricing
         public MarketId MarketId { get; } = data.Market;
         public CustomerPricing CustomerPricing { get; } = new((CustomerPricing.PriceType)data.Type, data.PriceCode);
         public Money UnitPrice { get; } = new(data.UnitPrice, data.Currency);
+        public decimal MinQuantity => data.MinQuantity;
         public DateTime? ValidFrom => data.ValidFrom;
         public DateTime? ValidUntil => data.ValidUntil;
     }
@@ -55,13 +57,12 @@ namespace Mediachase.Commerce.Pricing
             var codes = catalogKeys.Select(k => k.CatalogEntryCode).ToHashSet();
             var currencies = (filter.Currencies ?? []).Select(c => c.CurrencyCode).ToList();
             var pricings = (filter.CustomerPricing ?? []).ToList();
-            if (pricings.Count == 0) pricings.Add(CustomerPricing.AllCustomers);
 
             return CommerceData.Current.Prices
                 .Where(p => codes.Contains(p.Code)
                     && string.Equals(p.Market, market.Value, StringComparison.OrdinalIgnoreCase)
                     && (currencies.Count == 0 || currencies.Contains(p.Currency, StringComparer.OrdinalIgnoreCase))
-                    && pricings.Any(c => (int)c.PriceTypeId == p.Type && string.Equals(c.PriceCode, p.PriceCode, StringComparison.OrdinalIgnoreCase))
+                    && (pricings.Count == 0 || pricings.Any(c => (int)c.PriceTypeId == p.Type && string.Equals(c.PriceCode, p.PriceCode, StringComparison.OrdinalIgnoreCase)))
                     && (p.ValidFrom is null || p.ValidFrom <= validOn)
                     && (p.ValidUntil is null || validOn < p.ValidUntil))
                 .Select(p => (IPriceValue)new PriceValue(p))

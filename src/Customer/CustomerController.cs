@@ -48,8 +48,9 @@ public class CustomerController : ControllerBase
         }
         );
 
-        if (details == null)
+        if (details?.Customer == null)
         {
+            memoryCache.Remove(cacheKey);
             return NotFound("Customer not found");
         }
 
@@ -80,10 +81,15 @@ public class CustomerController : ControllerBase
             return BadRequest("Cannot create customer, no email address found");
         }
 
+        if (!customerDetails.Email.Equals(emailClaim.Value, StringComparison.InvariantCultureIgnoreCase))
+        {
+            return BadRequest("Cannot create customer details for a different user");
+        }
+
         var customerDetailsInsystem = customerService.GetCustomerByEmail(emailClaim.Value);
         if (customerDetailsInsystem?.Customer != null)
         {
-            return NotFound("Customer address already exists");
+            return Conflict("Customer address already exists");
         }
 
         var details = customerService.CreateCustomer(Guid.NewGuid(), customerDetails);
@@ -114,9 +120,8 @@ public class CustomerController : ControllerBase
             return NotFound("Customer cannot be found");
         }
 
-        memoryCache.Remove($"CustomerDetails-{customerContext.CustomerId}");
-
         details = customerService.UpdateCustomer(customerDetails);
+        memoryCache.Remove($"CustomerDetails-{customerContext.CustomerId}");
         return Ok(details);
     }
 

@@ -90,6 +90,7 @@ public class ProductController : ControllerBase
         if (ContentReference.IsNullOrEmpty(productReference)) return NotFound("Product not found");
 
         var market = _marketService.GetMarket(inventoryPricingRequest.MarketId);
+        if (market == null) return BadRequest("Market not found");
         // Only ProductVariation relations under the product count, so a product without variants
         // gets a 200 with an empty SKU list.
         var variants = _relationRepository.GetChildren<ProductVariation>(productReference);
@@ -141,11 +142,11 @@ public class ProductController : ControllerBase
         var variantDict = variants.ToDictionary(
             v => v.ContentLink,
             v => v);
-        // ToDictionary throws on a repeated key, so each SKU code may have at most one list price
-        // and each product reference at most one discount. Sale prices and inventory use lookups
-        // instead: these allow several rows per code and return an empty sequence for a missing
-        // code.
-        var msrpPricesDict = msrpPrices.ToDictionary(
+        // A SKU code with several list prices, such as quantity-break tiers, keeps the one with the
+        // lowest minimum quantity. ToDictionary throws on a repeated key, so each product
+        // reference may have at most one discount. Sale prices and inventory use lookups instead:
+        // these allow several rows per code and return an empty sequence for a missing code.
+        var msrpPricesDict = msrpPrices.OrderBy(p => p.MinQuantity).DistinctBy(p => p.CatalogKey.CatalogEntryCode).ToDictionary(
             p => p.CatalogKey.CatalogEntryCode,
             p => p);
         var promotionalPricesDict = promotionalPrices.ToDictionary(

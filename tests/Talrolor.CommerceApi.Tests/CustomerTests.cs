@@ -1,4 +1,6 @@
 using System.Net;
+using System.Net.Http.Json;
+using Mediachase.Commerce.Core;
 using Microsoft.AspNetCore.Mvc.Testing;
 
 namespace Talrolor.CommerceApi.Tests;
@@ -18,12 +20,13 @@ public class CustomerTests(WebApplicationFactory<Program> factory) : IClassFixtu
     };
 
     [Fact]
-    public async Task Register_GivesTheNewCustomer_TwiceGivesTheExistingAnswer_AnonymousIs400()
+    public async Task Register_GivesTheNewCustomer_TwiceIs409_AnotherEmailOrAnonymousIs400()
     {
         var email = ApiSession.NewEmail();
         var session = await ApiSession.SignedIn(factory, email, register: false);
         var anonymous = await ApiSession.Anonymous(factory);
 
+        var (otherEmailStatus, _) = await session.Send(HttpMethod.Post, "/commerceapi/customer", Registration(ApiSession.NewEmail()));
         var (status, body) = await session.Send(HttpMethod.Post, "/commerceapi/customer", Registration(email));
         var (againStatus, _) = await session.Send(HttpMethod.Post, "/commerceapi/customer", Registration(email));
         var (anonymousStatus, _) = await anonymous.Send(HttpMethod.Post, "/commerceapi/customer", Registration(email));
@@ -33,7 +36,8 @@ public class CustomerTests(WebApplicationFactory<Program> factory) : IClassFixtu
         Assert.Equal(email, customer.Text("email"));
         Assert.Equal("Ann", customer.Text("firstName"));
         Assert.NotEqual(Guid.Empty, Guid.Parse(customer.Text("id")!));
-        Assert.Equal(HttpStatusCode.NotFound, againStatus);
+        Assert.Equal(HttpStatusCode.BadRequest, otherEmailStatus);
+        Assert.Equal(HttpStatusCode.Conflict, againStatus);
         Assert.Equal(HttpStatusCode.BadRequest, anonymousStatus);
     }
 
@@ -54,12 +58,15 @@ public class CustomerTests(WebApplicationFactory<Program> factory) : IClassFixtu
     }
 
     [Fact]
-    public async Task Details_ForTheContext_AnonymousIs400_AnotherEmailsContextIs401()
+    public async Task Details_ForTheContext_AnonymousIs400_AnotherEmailsContextIs401_RemovedContactIs404()
     {
         var session = await ApiSession.SignedIn(factory, "vip@example.com");
         var anonymous = await ApiSession.Anonymous(factory);
         var other = await ApiSession.SignedIn(factory, ApiSession.NewEmail(), register: false);
         other.Client.DefaultRequestHeaders.Add("X-Customer-Context", session.CustomerContext);
+        var removedEmail = ApiSession.NewEmail();
+        var removed = await ApiSession.SignedIn(factory, removedEmail);
+        lock (CommerceData.Current.SyncRoot) CommerceData.Current.SavedContacts.RemoveAll(c => c.Email == removedEmail);
 
         var (status, body) = await session.Send(HttpMethod.Get, "/commerceapi/customer");
 
@@ -67,10 +74,11 @@ public class CustomerTests(WebApplicationFactory<Program> factory) : IClassFixtu
         Assert.Equal(("e1000000-0000-4000-8000-000000000001", "Vera Important"), (body!["customer"].Text("id"), body["customer"].Text("fullName")));
         Assert.Equal(HttpStatusCode.BadRequest, (await anonymous.Send(HttpMethod.Get, "/commerceapi/customer")).Status);
         Assert.Equal(HttpStatusCode.Unauthorized, (await other.Send(HttpMethod.Get, "/commerceapi/customer")).Status);
+        Assert.Equal(HttpStatusCode.NotFound, (await removed.Send(HttpMethod.Get, "/commerceapi/customer")).Status);
     }
 
     [Fact]
-    public async Task Update_ChangesTheDetails_AnotherCustomersIdIs400()
+    public async Task Update_ChangesTheDetails_AndTheOrganisation_AnotherCustomersIdIs400()
     {
         var email = ApiSession.NewEmail();
         var session = await ApiSession.SignedIn(factory, email);
@@ -78,14 +86,17 @@ public class CustomerTests(WebApplicationFactory<Program> factory) : IClassFixtu
 
         var (status, _) = await session.Send(HttpMethod.Put, "/commerceapi/customer", new { id, email, fullName = "Ann Smith", firstName = "Ann", lastName = "Smith" });
         var (otherStatus, _) = await session.Send(HttpMethod.Put, "/commerceapi/customer", new { id = "e1000000-0000-4000-8000-000000000001", email, fullName = "x", firstName = "x", lastName = "x" });
+        const string organisation = "f1000000-0000-4000-8000-000000000001";
+        var (organisationStatus, moved) = await session.Send(HttpMethod.Put, "/commerceapi/customer", new { id, email, fullName = "Ann Smith", firstName = "Ann", lastName = "Smith", parentOrganisationId = organisation });
 
         Assert.Equal(HttpStatusCode.OK, status);
         Assert.Equal("Smith", (await session.Send(HttpMethod.Get, "/commerceapi/customer")).Body!["customer"].Text("lastName"));
+        Assert.Equal((HttpStatusCode.OK, organisation), (organisationStatus, moved!["customer"].Text("parentOrganisationId")));
         Assert.Equal(HttpStatusCode.BadRequest, otherStatus);
     }
 
     [Fact]
-    public async Task Addresses_AreAddedUpdatedAndDeleted_WithTheirTypes()
+    public async Task Addresses_AreAddedUpdatedAndDeleted_WithTheirTypes_AnUnknownTypeIsNotSaved()
     {
         var session = await ApiSession.SignedIn(factory, ApiSession.NewEmail());
         const string url = "/commerceapi/customer/addresses";
@@ -96,6 +107,8 @@ public class CustomerTests(WebApplicationFactory<Program> factory) : IClassFixtu
         var (_, updated) = await session.Send(HttpMethod.Put, url, HomeAddress(id, "Billing"));
         var (_, listed) = await session.Send(HttpMethod.Get, url);
         var (_, deleted) = await session.Send(HttpMethod.Delete, $"{url}/{id}");
+        var unknownTypeStatus = (await session.Client.PostAsJsonAsync(url, HomeAddress("", "shipping"))).StatusCode;
+        var (_, untyped) = await session.Send(HttpMethod.Post, url, HomeAddress(""));
 
         Assert.Empty(empty.Array("customerAddresses"));
         Assert.Equal(["Shipping", "Billing"], added.Array("customerAddresses")[0].Array("addressTypes").Select(t => t!.GetValue<string>()));
@@ -103,6 +116,9 @@ public class CustomerTests(WebApplicationFactory<Program> factory) : IClassFixtu
         Assert.Equal(["Billing"], updated.Array("customerAddresses")[0].Array("addressTypes").Select(t => t!.GetValue<string>()));
         Assert.Equal(id, Assert.Single(listed.Array("customerAddresses")).Text("id"));
         Assert.Empty(deleted.Array("customerAddresses"));
+        // A type name that isn't one fails and saves nothing; no types at all is an address without a type.
+        Assert.NotEqual(HttpStatusCode.OK, unknownTypeStatus);
+        Assert.Empty(Assert.Single(untyped.Array("customerAddresses")).Array("addressTypes"));
     }
 
     [Fact]

@@ -23,6 +23,7 @@ public class ProductTests(WebApplicationFactory<Program> factory) : IClassFixtur
         Assert.Equal(["SKU-SHIRT-S", "SKU-SHIRT-M", "SKU-SHIRT-L"], skus.Keys);
         var small = skus["SKU-SHIRT-S"];
         Assert.Equal((1m, 10m, "default"), (small.Decimal("minQuantity"), small.Decimal("maxQuantity"), small.Text("warehouse")));
+        // Only the all-customers price is a sales price; of the list prices, 25 is the base tier and 23 starts at 10.
         var pricing = Assert.Single(small.Array("pricing"));
         Assert.Equal(("USD", "$", 20m, 25m), (pricing.Text("currencyCode"), pricing.Text("currencySymbol"), pricing.Decimal("salesPrice"), pricing.Decimal("listPrice")));
         // Of 10% off (18) and 3 off (17) the lower wins; its own end date counts, as it does not use the campaign's.
@@ -71,13 +72,15 @@ public class ProductTests(WebApplicationFactory<Program> factory) : IClassFixtur
     }
 
     [Fact]
-    public async Task InventoryPricing_UnknownProduct_Is404()
+    public async Task InventoryPricing_UnknownProductIs404_UnknownMarketIs400()
     {
         var session = await ApiSession.Anonymous(factory);
 
         var (status, _) = await session.Send(HttpMethod.Post, "/commerceapi/product/NO-SUCH-PRODUCT", new { marketId = "US", currencyCode = "USD" });
+        var (marketStatus, _) = await session.Send(HttpMethod.Post, "/commerceapi/product/P-SHIRT", new { marketId = "NO-SUCH-MARKET", currencyCode = "USD" });
 
         Assert.Equal(HttpStatusCode.NotFound, status);
+        Assert.Equal(HttpStatusCode.BadRequest, marketStatus);
     }
 
     private static List<string> ImagesOf(WebApplicationFactory<Program> host, string code)

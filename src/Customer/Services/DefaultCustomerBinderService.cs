@@ -74,8 +74,12 @@ public class DefaultCustomerBinderService : ICustomerModelBinderService
 
         if (customer.ParentOrganisationId.HasValue)
         {
-            // The Guid is turned into a PrimaryKeyId by parsing its string form.
-            customerContact.ContactOrganization.PrimaryKeyId = PrimaryKeyId.Parse(customer.ParentOrganisationId.ToString());
+            // The contact moves to the organisation with that id; an id that matches none leaves
+            // it without one.
+            customerContact.ContactOrganization = Mediachase.BusinessFoundation.Data.Business.BusinessManager
+                .List("Organization", [new FilterElement("PrimaryKeyId", FilterElementType.Equal, customer.ParentOrganisationId.Value)])
+                .OfType<Organization>()
+                .FirstOrDefault();
         }
         if (customer.PreferredShippingAddressId.HasValue)
         {
@@ -140,15 +144,15 @@ public class DefaultCustomerBinderService : ICustomerModelBinderService
             address.CountryCode = commerceAddress.Address.Country.Code;
             address.CountryName = commerceAddress.Address.Country.Name;
             // Parses each name with case-sensitive Enum.Parse and ORs the results, so ["Shipping",
-            // "Billing"] becomes Shipping | Billing. An empty list makes Aggregate throw, and an
-            // unknown name makes Parse throw, so either case reaches the catch.
-            address.AddressType = commerceAddress.AddressTypes.Select(x => Enum.Parse<CustomerAddressTypeEnum>(x)).Aggregate((acc, x) => acc | x);
+            // "Billing"] becomes Shipping | Billing, and an empty list no type. An unknown name
+            // makes Parse throw, which reaches the catch.
+            address.AddressType = commerceAddress.AddressTypes.Select(x => Enum.Parse<CustomerAddressTypeEnum>(x)).Aggregate((CustomerAddressTypeEnum)0, (acc, x) => acc | x);
         }
         catch (Exception e)
         {
-            // Any exception is logged and not rethrown. The address comes back with the fields
-            // assigned before the failure, and the service still saves it.
+            // Any exception is logged and rethrown, so a partly bound address is never saved.
             _logger.LogError(e, "Error binding customer address");
+            throw;
         }
 
         return address;

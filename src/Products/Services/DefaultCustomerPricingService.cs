@@ -1,7 +1,7 @@
 /*
- * Builds the price-group filters for a request. Anonymous shoppers get an empty list. A signed-in
- * customer gets one price-group entry for their contact's effective customer group, when that
- * group is set.
+ * Builds the price-group filters for a request. A signed-in customer gets one price-group entry
+ * for their contact's effective customer group, when that group is set. Anonymous shoppers, and
+ * contacts without a group, get the all-customers entry, since an empty filter restricts nothing.
  */
 using Talrolor.CommerceApi.Features.Authentication;
 using Mediachase.Commerce.Pricing;
@@ -25,6 +25,11 @@ namespace Talrolor.CommerceApi.Features.Products.Services
                 {
                     customerPricings.Add(new CustomerPricing(CustomerPricing.PriceType.PriceGroup, contact.EffectiveCustomerGroup));
                 }
+            }
+
+            if (customerPricings.Count == 0)
+            {
+                customerPricings.Add(CustomerPricing.AllCustomers);
             }
 
             return customerPricings;
