@@ -170,9 +170,9 @@ public class CustomerController : ControllerBase
         }
 
         string cacheKey = $"CustomerAddressDetails-{customerContext.CustomerId}";
-        memoryCache.Remove(cacheKey);
 
         var details = customerService.AddCustomerAddress(customerContext.CustomerId, customerAddress);
+        memoryCache.Remove(cacheKey);
 
         if (details == null)
         {
@@ -197,9 +197,9 @@ public class CustomerController : ControllerBase
         }
 
         string cacheKey = $"CustomerAddressDetails-{customerContext.CustomerId}";
-        memoryCache.Remove(cacheKey);
 
         var details = customerService.UpdateCustomerAddress(customerContext.CustomerId, customerAddress);
+        memoryCache.Remove(cacheKey);
 
         if (details == null)
         {
@@ -224,9 +224,9 @@ public class CustomerController : ControllerBase
         }
 
         string cacheKey = $"CustomerAddressDetails-{customerContext.CustomerId}";
-        memoryCache.Remove(cacheKey);
 
         var details = customerService.DeleteCustomerAddress(customerContext.CustomerId, addressId);
+        memoryCache.Remove(cacheKey);
 
         if (details == null)
         {

@@ -170,7 +170,7 @@ public class CheckoutTests(WebApplicationFactory<Program> factory) : IClassFixtu
     }
 
     [Fact]
-    public async Task UpdatePayment_ChangesIt_UnknownPaymentIs404()
+    public async Task UpdatePayment_ChangesItAndThePaymentTotals_UnknownPaymentIs404()
     {
         var (session, cartId) = await CartWithShirt();
         var (_, added) = await session.Send(HttpMethod.Post, $"/commerceapi/checkout/{cartId}/payment", new { paymentMethodId = CashOnDelivery, amount = 15m });
@@ -182,6 +182,7 @@ public class CheckoutTests(WebApplicationFactory<Program> factory) : IClassFixtu
         Assert.Equal(HttpStatusCode.OK, status);
         var payment = body!["cart"]!.Array("forms")[0].Array("payments")[0];
         Assert.Equal(("Failed", "T-42", "Sale"), (payment.Text("status"), payment.Text("transactionID"), payment.Text("transactionType")));
+        Assert.Equal(0m, body["cart"]!.Array("forms")[0].Decimal("authorizedPaymentTotal"));
         Assert.Equal(HttpStatusCode.NotFound, unknownStatus);
     }
 

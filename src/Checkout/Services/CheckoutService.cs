@@ -302,6 +302,8 @@ namespace Talrolor.CommerceApi.Features.Checkout.Services
             updatePayment.TransactionID = paymentRequest?.TransactionID ?? string.Empty;
             updatePayment.TransactionType = string.IsNullOrEmpty(paymentRequest?.TransactionType) ? TransactionType.Authorization.ToString() : paymentRequest!.TransactionType;
 
+            cart.GetFirstForm().UpdatePaymentTotals();
+
             cart.ProcessPayments(paymentProcessor, orderGroupCalculator);
 
             orderRepository.Save(cart);
