@@ -424,7 +424,7 @@ public class CartController : ControllerBase
     /// Shared guard for the single-cart actions. It returns either an error result with a null cart
     /// or a null result with the loaded cart, never both, and callers test the result first.
     /// </summary>
-    private (StatusCodeResult? ActionResult, EPiServer.Commerce.Order.ICart? ReturnValue) GetAndValidateCart(int cartId, CustomerContext customerContext)
+    private (StatusCodeResult? ValidationResult, EPiServer.Commerce.Order.ICart? Cart) GetAndValidateCart(int cartId, CustomerContext customerContext)
     {
         var cart = _orderRepository.Load<EPiServer.Commerce.Order.ICart>(cartId);
         // The loaded cart's OrderGroupId is compared with the requested id as well, so only a cart

@@ -98,18 +98,18 @@ namespace Talrolor.CommerceApi.Features.Cart.Services
                 {
                     // If the code does not resolve to content that loads as an EntryContentBase,
                     // contentBase stays null and the SKU is dropped silently.
-                    var refs = _referenceConverter.GetContentLink(line.Sku);
-                    _contentLoader.TryGet(refs, out EntryContentBase contentBase);
+                    var contentLink = _referenceConverter.GetContentLink(line.Sku);
+                    _contentLoader.TryGet(contentLink, out EntryContentBase contentBase);
 
                     if (contentBase != null)
                     {
-                        var platform = cart.CreateLineItem(line.Sku, _orderGroupFactory);
+                        var lineItem = cart.CreateLineItem(line.Sku, _orderGroupFactory);
                         // Qty is used as sent; min, max and stock limits are applied afterwards by
                         // ValidateCart, which may adjust or remove the line.
-                        platform.Quantity = line.Qty;
-                        platform.DisplayName = contentBase.DisplayName;
+                        lineItem.Quantity = line.Qty;
+                        lineItem.DisplayName = contentBase.DisplayName;
 
-                        cart.AddLineItem(platform);
+                        cart.AddLineItem(lineItem);
                     }
                 }
             }
@@ -121,11 +121,11 @@ namespace Talrolor.CommerceApi.Features.Cart.Services
             cart.ApplyDiscounts(_promotionEngine, new PromotionEngineSettings());
             _orderRepository.Save(cart);
 
-            var cartResponse = _cartModelBinderService.BindCart(cart);
+            var cartModel = _cartModelBinderService.BindCart(cart);
 
             // One CartError per affected line, with one message per issue. HasErrors is true even
             // for issues that only adjusted a quantity, and the adjusted cart is still saved.
-            var response = new CartResponse(cartResponse)
+            var response = new CartResponse(cartModel)
             {
                 HasErrors = validationIssues.Any(),
                 Errors = validationIssues.Select(x => new CartError
@@ -163,9 +163,9 @@ namespace Talrolor.CommerceApi.Features.Cart.Services
             cart.ApplyDiscounts(_promotionEngine, new PromotionEngineSettings());
             _orderRepository.Save(cart);
 
-            var cartResponse = _cartModelBinderService.BindCart(cart);
+            var cartModel = _cartModelBinderService.BindCart(cart);
 
-            var response = new CartResponse(cartResponse)
+            var response = new CartResponse(cartModel)
             {
                 HasErrors = validationIssues.Any(),
                 Errors = validationIssues.Select(x => new CartError
@@ -191,9 +191,9 @@ namespace Talrolor.CommerceApi.Features.Cart.Services
             cart.ApplyDiscounts(_promotionEngine, new PromotionEngineSettings());
             _orderRepository.Save(cart);
 
-            var cartResponse = _cartModelBinderService.BindCart(cart);
+            var cartModel = _cartModelBinderService.BindCart(cart);
 
-            var response = new CartResponse(cartResponse)
+            var response = new CartResponse(cartModel)
             {
                 HasErrors = validationIssues.Any(),
                 Errors = validationIssues.Select(x => new CartError
@@ -293,8 +293,8 @@ namespace Talrolor.CommerceApi.Features.Cart.Services
             {
                 foreach (var shipment in form.Shipments)
                 {
-                    var LineItem = shipment.LineItems.FirstOrDefault(x => x.Code == lineItem.Code);
-                    if (LineItem is not null)
+                    var shipmentLine = shipment.LineItems.FirstOrDefault(x => x.Code == lineItem.Code);
+                    if (shipmentLine is not null)
                     {
                         return shipment;
                     }

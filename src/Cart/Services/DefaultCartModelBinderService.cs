@@ -47,7 +47,7 @@ public class DefaultCartModelBinderService : ICartModelBinderService
     /// <inheritdoc />
     public virtual Models.Cart BindCart(IOrderGroup cart)
     {
-        var commerceCurrency = new Currency(cart.Currency);
+        var apiCurrency = new Currency(cart.Currency);
         // Resolved once and reused for every form, so all shipments of one cart are priced against
         // the same market.
         IMarket market = _marketService.GetMarket(cart.MarketId);
@@ -55,7 +55,7 @@ public class DefaultCartModelBinderService : ICartModelBinderService
         // The API currency model wraps the commerce currency, but forms still receive the raw
         // commerce currency for price calculations. Missing notes become an empty list, so the
         // model never carries null notes.
-        var cartModel = new Models.Cart(cart.OrderLink.OrderGroupId, cart.Name, cart.MarketId.Value, commerceCurrency)
+        var cartModel = new Models.Cart(cart.OrderLink.OrderGroupId, cart.Name, cart.MarketId.Value, apiCurrency)
         {
             LastUpdated = cart.Modified,
             CustomerId = cart.CustomerId,

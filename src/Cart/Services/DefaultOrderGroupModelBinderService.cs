@@ -55,7 +55,7 @@ public partial class DefaultOrderGroupModelBinderService : IOrderGroupModelBinde
             Name = form.Name,
             AuthorizedPaymentTotal = form.AuthorizedPaymentTotal,
             CapturedPaymentTotal = form.CapturedPaymentTotal,
-            Coupons = form.CouponCodes.Select(c => c).ToList(),
+            Coupons = form.CouponCodes.ToList(),
             Shipments = form.Shipments.Select(s => BindShipment(s, market, currency)).ToList(),
             Payments = form.Payments.Select(p => BindPayment(p)).ToList(),
             Promotions = form.Promotions.Select(p => new Promotion

@@ -54,7 +54,7 @@ public class DefaultOrderModelBinderService : IPurchaseOrderModelBinderService
     {
         // The API Currency model is built for the response, while the raw commerce currency is
         // what the forms use for pricing.
-        var commerceCurrency = new Currency(order.Currency);
+        var apiCurrency = new Currency(order.Currency);
         // One market instance is passed to every form, so all shipments of the order are priced
         // against it.
         IMarket market = _marketService.GetMarket(order.MarketId);
@@ -62,7 +62,7 @@ public class DefaultOrderModelBinderService : IPurchaseOrderModelBinderService
         // Notes are enumerated directly, so order.Notes must not be null. Totals come from the
         // order group extension methods over the order's current contents, and only each Money's
         // Amount is kept.
-        return new PurchaseOrder(order.OrderLink.OrderGroupId, order.Name, order.MarketId.Value, commerceCurrency)
+        return new PurchaseOrder(order.OrderLink.OrderGroupId, order.Name, order.MarketId.Value, apiCurrency)
         {
             OrderNumber = order.OrderNumber,
             ExpirationDate = order.ExpirationDate,
