@@ -186,10 +186,10 @@ namespace Talrolor.CommerceApi.Features.Checkout.Services
         {
             var orderForm = cart.GetFirstForm();
 
-            var shipmentToDelete = orderForm.Shipments
+            var targetShipment = orderForm.Shipments
                 .FirstOrDefault(x => x.ShipmentId == shipmentId);
 
-            if (shipmentToDelete == null)
+            if (targetShipment == null)
             {
                 return new CartResponse(cartModelBinderService.BindCart(cart))
                 {
@@ -212,7 +212,7 @@ namespace Talrolor.CommerceApi.Features.Checkout.Services
                 if (lineItem != null)
                 {
                     shipment.LineItems.Remove(lineItem);
-                    shipmentToDelete.LineItems.Add(lineItem);
+                    targetShipment.LineItems.Add(lineItem);
                     hasUpdated = true;
                     break;
                 }
@@ -335,10 +335,8 @@ namespace Talrolor.CommerceApi.Features.Checkout.Services
 
         public OrderResponse ConvertToPurchaseOrder(ICart cart)
         {
-            IPurchaseOrder? order = null;
-
-            var saveAsPurchaseOrder = orderRepository.SaveAsPurchaseOrder(cart);
-            order = orderRepository.Load<IPurchaseOrder>(saveAsPurchaseOrder.OrderGroupId);
+            var orderReference = orderRepository.SaveAsPurchaseOrder(cart);
+            var order = orderRepository.Load<IPurchaseOrder>(orderReference.OrderGroupId);
 
             orderRepository.Delete(cart.OrderLink);
             return new OrderResponse(orderModelBinderService.BindOrder(order));

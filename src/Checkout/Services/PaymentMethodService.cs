@@ -74,7 +74,7 @@ public class PaymentMethodService : IPaymentMethodService
         // Keeps active rows whose LanguageId equals languageCode ignoring case, so "EN" matches
         // "en", and sorts them ascending by Ordering. languageCode must not be null, since Equals
         // is called on it.
-        var paymentDto = (from x in PaymentManager.GetPaymentMethodsByMarket(marketId).PaymentMethod
+        var paymentMethods = (from x in PaymentManager.GetPaymentMethodsByMarket(marketId).PaymentMethod
             where x.IsActive && languageCode.Equals(x.LanguageId, StringComparison.OrdinalIgnoreCase)
             orderby x.Ordering
             select new PaymentMethod
@@ -87,6 +87,6 @@ public class PaymentMethodService : IPaymentMethodService
                 Order = x.Ordering
             }).ToList();
 
-        return paymentDto?.ToList() ?? [];
+        return paymentMethods;
     }
 }

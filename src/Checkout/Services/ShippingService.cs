@@ -69,11 +69,11 @@ public class ShippingService : IShippingService
         // Type.GetType must resolve the name, or a TypeInitializationException is thrown. The type
         // needs a parameterless constructor and must implement IShippingPlugin, or the cast
         // throws.
-        var method = (IShippingPlugin)Activator.CreateInstance(Type.GetType(className) ?? throw new TypeInitializationException(className, null));
+        var shippingPlugin = (IShippingPlugin)Activator.CreateInstance(Type.GetType(className) ?? throw new TypeInitializationException(className, null));
         var market = _marketService.GetMarket(cart.MarketId);
         // First() throws when the cart has no form or its first form has no shipment. errorMessage
         // is passed by ref but not read afterwards.
-        var rate = method?.GetRate(market, shippingMethodId,
+        var rate = shippingPlugin?.GetRate(market, shippingMethodId,
             cart.Forms.First().Shipments.First(), ref errorMessage);
 
         // A null rate makes the method appear with price 0.
