@@ -1,3 +1,5 @@
+using System.Security.Claims;
+
 using Talrolor.CommerceApi.Features.Authentication;
 using Talrolor.CommerceApi.Features.Authentication.Jwt;
 using Talrolor.CommerceApi.Features.Cart.Filters;
@@ -65,10 +67,10 @@ public class CustomerController : ControllerBase
     public ActionResult<CustomerResponse> RegisterCustomer([FromBody] Models.Customer customerDetails)
     {
         var issuerClaim = User.Claims.FirstOrDefault(c => c.Type == "iss");
-        var emailClaim = User.Claims.FirstOrDefault(c => c.Type == "http://schemas.xmlsoap.org/ws/2005/05/identity/claims/name");
+        var emailClaim = User.Claims.FirstOrDefault(c => c.Type == ClaimTypes.Name);
         if (emailClaim == null)
         {
-            emailClaim = User.Claims.FirstOrDefault(c => c.Type == "http://schemas.xmlsoap.org/ws/2005/05/identity/claims/emailaddress");
+            emailClaim = User.Claims.FirstOrDefault(c => c.Type == ClaimTypes.Email);
         }
 
         if (issuerClaim?.Value == JwtService.Issuer)
@@ -86,8 +88,8 @@ public class CustomerController : ControllerBase
             return BadRequest("Cannot create customer details for a different user");
         }
 
-        var customerDetailsInsystem = customerService.GetCustomerByEmail(emailClaim.Value);
-        if (customerDetailsInsystem?.Customer != null)
+        var existingCustomerDetails = customerService.GetCustomerByEmail(emailClaim.Value);
+        if (existingCustomerDetails?.Customer != null)
         {
             return Conflict("Customer address already exists");
         }

@@ -72,12 +72,11 @@ public class CustomerService : ICustomerService
     /// </summary>
     public CustomerResponse CreateCustomer(Guid customerId, Models.Customer customer)
     {
-        CustomerContact savedCustomer = null;
         var newCustomer = CustomerContact.CreateInstance();
         newCustomer = customerModelBinderService.BindCustomer(newCustomer, customer);
         // If the binder returns null, the null-conditional skips the save and the response's
         // Customer is null.
-        savedCustomer = newCustomer?.SaveChanges();
+        var savedCustomer = newCustomer?.SaveChanges();
         return new CustomerResponse
         {
             Customer = customerModelBinderService.BindCustomer(savedCustomer)
@@ -86,8 +85,6 @@ public class CustomerService : ICustomerService
 
     public CustomerResponse UpdateCustomer(Models.Customer customer)
     {
-        CustomerContact savedCustomer = null;
-
         // Without an id there is no contact to load, so the method returns null instead of a
         // response.
         if (customer == null || !customer.Id.HasValue)
@@ -99,7 +96,7 @@ public class CustomerService : ICustomerService
         // saving.
         var updatedCustomer = CustomerContext.Current.GetContactById(customer.Id.Value);
         updatedCustomer = customerModelBinderService.BindCustomer(updatedCustomer, customer);
-        savedCustomer = updatedCustomer?.SaveChanges();
+        var savedCustomer = updatedCustomer?.SaveChanges();
         return new CustomerResponse
         {
             Customer = customerModelBinderService.BindCustomer(savedCustomer)

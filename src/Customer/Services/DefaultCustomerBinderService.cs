@@ -38,7 +38,7 @@ public class DefaultCustomerBinderService : ICustomerModelBinderService
             return null;
         }
 
-        Models.Customer bindedCustomer = new Models.Customer()
+        return new Models.Customer()
         {
             Id = (Guid?)customer.PrimaryKeyId,
             Email = customer.Email,
@@ -50,8 +50,6 @@ public class DefaultCustomerBinderService : ICustomerModelBinderService
             PreferredShippingAddressId = (Guid?)customer.PreferredShippingAddressId,
             PreferredBillingAddressId = (Guid?)customer.PreferredBillingAddressId,
         };
-
-        return bindedCustomer;
     }
 
     /// <summary>
@@ -99,7 +97,7 @@ public class DefaultCustomerBinderService : ICustomerModelBinderService
     /// </summary>
     public virtual CommerceAddress BindCommerceAddress(CustomerAddress address)
     {
-        CommerceAddress bindedCommerceAddress = new CommerceAddress()
+        return new CommerceAddress()
         {
             Id = address.AddressId.ToString(),
             Name = address.Name,
@@ -123,8 +121,6 @@ public class DefaultCustomerBinderService : ICustomerModelBinderService
             Phone = address.DaytimePhoneNumber,
             AddressTypes = GetAddressTypes(address.AddressType).ToList()        
         };
-
-        return bindedCommerceAddress;
     }
 
     public CustomerAddress BindCustomerAddress(CustomerAddress address, CommerceAddress commerceAddress)
