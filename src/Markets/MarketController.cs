@@ -54,18 +54,18 @@ public class MarketController : ControllerBase
         var markets = _memoryCache.GetOrCreate("Markets", entry =>
         {
             entry.AbsoluteExpirationRelativeToNow = TimeSpan.FromSeconds(_cacheDurationInSeconds);
-            var marketOptions = _marketService.GetAllMarkets();
+            var allMarkets = _marketService.GetAllMarkets();
 
-            return marketOptions?.ToList() ?? [];
+            return allMarkets?.ToList() ?? [];
         });
 
         // GetOrCreate is nullable-annotated, so the fallback hands GetMarkets an empty list rather
         // than null.
-        var markets2 = _marketManager.GetMarkets(markets: markets ?? []);
+        var marketModels = _marketManager.GetMarkets(markets: markets ?? []);
 
         return Ok(new MarketsResponse()
         {
-            Markets = markets2
+            Markets = marketModels
         });
     }
 

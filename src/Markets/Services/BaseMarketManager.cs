@@ -58,7 +58,7 @@ public abstract class BaseMarketManager : IMarketManager
         var marketList = new List<Market>();
 
         // Disabled markets are dropped here, so every returned Market has IsEnabled true.
-        var activeMarkets = markets.Where(m => m.IsEnabled == true).ToList();
+        var activeMarkets = markets.Where(m => m.IsEnabled).ToList();
 
         foreach (var market in activeMarkets)
         {
