@@ -37,11 +37,11 @@ public class DefaultTalrolorPriceService : ITalrolorPriceService
         _contentLoader = contentLoader;
     }
 
-    public IEnumerable<Discount> GetDiscountPrices(IMarket market, List<ContentReference> catalogKeys, string currencyCode)
+    public IEnumerable<Discount> GetDiscountPrices(IMarket market, List<ContentReference> entryLinks, string currencyCode)
     {
         // Select is deferred, so the results are mapped and the campaigns loaded again each time
         // the returned sequence is enumerated.
-        return _promotionEngine.GetDiscountPrices(catalogKeys, market, currencyCode).Select(d =>
+        return _promotionEngine.GetDiscountPrices(entryLinks, market, currencyCode).Select(d =>
         {
             // The cheapest promotion wins: with discounted prices 90 and 80, the entry reports 80
             // along with that promotion's text and dates.

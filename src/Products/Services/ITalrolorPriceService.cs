@@ -35,5 +35,5 @@ public interface ITalrolorPriceService
     /// MarketId and catalog keys, and it has no validOn date.
     /// </summary>
     IEnumerable<Discount> GetDiscountPrices(IMarket market,
-        List<ContentReference> catalogKeys, string currencyCode);
+        List<ContentReference> entryLinks, string currencyCode);
 }
