@@ -86,7 +86,6 @@ public class AuthenticationController : ControllerBase
     [Authorize]
     public ActionResult<CustomerContextResponse> GetCustomerContext()
     {
-        CustomerContext? customerContext = null;
         var issuer = User.Claims.FirstOrDefault(c => c.Type == "iss");
         if (issuer is null)
         {
@@ -96,7 +95,7 @@ public class AuthenticationController : ControllerBase
         if (issuer.Value == JwtService.Issuer)
         {
             var jti = User.Claims.FirstOrDefault(c => c.Type == "jti")?.Value;
-            customerContext = new CustomerContext
+            var customerContext = new CustomerContext
             {
                 IsAnonymous = true,
                 CustomerId = new Guid(jti ?? Guid.NewGuid().ToString()),
@@ -113,7 +112,7 @@ public class AuthenticationController : ControllerBase
             var customerContact = GetContactByEmail(loginName);
             if (customerContact != null)
             {
-                customerContext = new CustomerContext
+                var customerContext = new CustomerContext
                 {
                     IsAnonymous = false,
                     CustomerId = customerContact?.PrimaryKeyId ?? Guid.Empty,

@@ -162,7 +162,6 @@ public class CartController : ControllerBase
     [ValidateCustomerContextActionFilter]
     public ActionResult<Models.Cart> CreateCart([FromHeader(Name = "X-Customer-Context")] CustomerContext customerContext, [FromBody] CartRequest cartRequest)
     {
-        Models.Cart? cart = null;
         // The market is switched to the requested one first, because LoadOrCreateCart receives
         // _currentMarket and uses it for a newly created cart.
         _currentMarket.SetCurrentMarket(cartRequest.Market);
@@ -172,7 +171,7 @@ public class CartController : ControllerBase
         // The cart is persisted before binding, so the model and the Location id refer to a stored
         // cart that later calls can load.
         _orderRepository.Save(oCart);
-        cart = _cartModelBinderService.BindCart(oCart);
+        var cart = _cartModelBinderService.BindCart(oCart);
         // The 400 branch is taken only if the binder returns null; otherwise the reply is 201 with
         // a relative Location pointing at the GET route for this cart.
         return cart != null ? Created(new Uri($"/commerceapi/cart/{cart.Id}", UriKind.Relative), cart) : BadRequest("Failed to create cart");

@@ -35,8 +35,7 @@ public class DefaultProductImageService : IProductImageService
 
     public virtual IEnumerable<string> GetImages(EntryContentBase assetContainer)
     {
-        IEnumerable<IContentImage> images = GetImageAssets(assetContainer);
-        foreach (IContentImage image in images)
+        foreach (IContentImage image in GetImageAssets(assetContainer))
         {
             yield return BuildImageUrl(image);
         }
